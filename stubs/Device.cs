@@ -3,9 +3,15 @@
 // pseudo-terminal, whose slave is the port that SerialCom opens. A pseudo-terminal has no RTS line,
 // so the flush of the port's input (TIOCPKT_FLUSHREAD) that ConnectPIC makes while it holds RTS high
 // stands for the PIC's reset: whatever mode it was in, the bootloader starts and says '?'.
+// A pseudo-terminal carries no DTR either: the screen greets with 170 (RESPONSE_MODE) when the
+// bridge opens, and that greeting, which waits in the port's input across Connect's close and
+// reopen, stands for the screen's reset.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 
 namespace BRATANIX.Stubs
@@ -17,6 +23,9 @@ namespace BRATANIX.Stubs
         private const ulong TIOCPKT = 0x5420;
         private const byte TIOCPKT_FLUSHREAD = 1;
         private const short POLLIN = 1;
+        private const byte COMMAND_UPDATE = 17;
+        private const byte RESPONSE_MODE = 170;
+        private const byte RESPONSE_ACK = 65;
 
         [StructLayout(LayoutKind.Sequential)]
         private struct PollFd
@@ -57,6 +66,15 @@ namespace BRATANIX.Stubs
         public List<byte[]> Flash = new List<byte[]>();
 
         public uint Odometer;
+
+        // The files on the screen's SD card
+        public Dictionary<string, MemoryStream> Files = new Dictionary<string, MemoryStream>();
+
+        // The screen's RTC backup registers, as WRITEBANK left them
+        public byte[] Bank = new byte[16];
+
+        // The three characters that VERSION answers
+        public string ScreenVersion = "1.0";
 
         // Opens the pseudo-terminal pair and starts answering
         public Device()
@@ -149,6 +167,7 @@ namespace BRATANIX.Stubs
                         break;
                     case (byte)'S':
                         Send(command);
+                        Screen();
                         return;
                 }
             }
@@ -173,6 +192,77 @@ namespace BRATANIX.Stubs
                 {
                     return;
                 }
+            }
+        }
+
+        // The screen behind the PIC's bridge: it greets, then takes frames in update mode until START
+        private void Screen()
+        {
+            Send(RESPONSE_MODE);
+            while (Next() != COMMAND_UPDATE)
+            {
+            }
+
+            MemoryStream file = null;
+            while (true)
+            {
+                // Two length bytes, high first, then the command, its arguments and mostly a 0xff end mark
+                var frame = new byte[Next() << 8 | Next()];
+                for (var i = 0; i < frame.Length; ++i)
+                {
+                    frame[i] = Next();
+                }
+                switch (frame[0])
+                {
+                    case 2: // OPENFILE
+                        var name = Encoding.ASCII.GetString(frame, 2, frame.Length - 3);
+                        if (frame[1] == 'w')
+                        {
+                            Files[name] = file = new MemoryStream();
+                        }
+                        else
+                        {
+                            file = Files[name];
+                            file.Position = 0;
+                        }
+                        break;
+                    case 4: // APPEND
+                        file.Write(frame, 1, frame.Length - 2);
+                        break;
+                    case 8: // RLE
+                        RLE.Decode16Bits(new MemoryStream(frame, 1, frame.Length - 2), file);
+                        break;
+                    case 5: // ERASE
+                        Files.Remove(Encoding.ASCII.GetString(frame, 1, frame.Length - 1));
+                        break;
+                    case 20: // SDERASE
+                        Files.Clear();
+                        break;
+                    case 16: // WRITEBANK
+                        Array.Copy(frame, 1, Bank, 0, Bank.Length);
+                        break;
+                    case 6: // LIST
+                        var list = Encoding.ASCII.GetBytes(string.Concat(Files.Keys.Select(key => key + "\n")));
+                        Send((byte)list.Length);
+                        Send(list);
+                        continue;
+                    case 11: // READ
+                        var chunk = new byte[256];
+                        chunk[0] = (byte)file.Read(chunk, 1, 255);
+                        Send(chunk.Take(chunk[0] + 1).ToArray());
+                        continue;
+                    case 9: // VERSION
+                        Send(Encoding.ASCII.GetBytes(ScreenVersion));
+                        continue;
+                    case 17: // READBANK
+                        Send((byte)Bank.Length);
+                        Send(Bank);
+                        continue;
+                    case 7: // START: the screen leaves update mode and runs
+                        Send(RESPONSE_ACK);
+                        return;
+                }
+                Send(RESPONSE_ACK);
             }
         }
 
