@@ -37,6 +37,7 @@ namespace BRATANIX.ViewModels
         public string ProgressPercent { get; set; }
         public string DebugText { get; set; }
         public string DebugColor { get; set; }
+        public string LedConnectionState => AllowSerial ? "LightGreen" : "IndianRed";
         public BitmapSource BikeImage { get; set; }
         public BitmapSource DashImage { get; set; }
         public ObservableCollection<string> COMPortList { get; set; }
