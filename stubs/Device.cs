@@ -65,6 +65,7 @@ namespace BRATANIX.Stubs
         // The HEX records written by 'U' (count, address, type, data and checksum), in order
         public List<byte[]> Flash = new List<byte[]>();
 
+        // The odometer that 'E' writes and 'R' reads
         public uint Odometer;
 
         // The files on the screen's SD card
