@@ -250,7 +250,15 @@ namespace BRATANIX.ViewModels
                 new System.Threading.Thread(async () =>
                 {
                     System.Threading.Thread.CurrentThread.IsBackground = true;
-                    await SetSplashAction(dlg.FileName);
+                    try
+                    {
+                        await SetSplashAction(dlg.FileName);
+                    }
+                    catch (Exception ex)
+                    {
+                        DebugLog("Splashscreen not updated", LogLevel.Bad);
+                        Log($"Exception occured : {ex}");
+                    }
                 }).Start();
             }
             else
