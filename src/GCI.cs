@@ -56,7 +56,7 @@ namespace BRATANIX
                 for (var x = 0; x < 480; ++x)
                 {
                     var c = tempBitmap.GetPixel(x, y);
-                    var v = RGB888To556(c.R, c.G, c.B);
+                    var v = RGB888To565(c.R, c.G, c.B);
 
                     outStream.Write((byte)(v >> 8));
                     outStream.Write((byte)(v & 255));
@@ -69,7 +69,7 @@ namespace BRATANIX
         }
 
         // Converts RGB888 to RGB565
-        private static ushort RGB888To556(byte r, byte g, byte b)
+        private static ushort RGB888To565(byte r, byte g, byte b)
         {
             r >>= 3;
             g >>= 2;
