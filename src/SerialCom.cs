@@ -629,7 +629,7 @@ namespace BRATANIX
         }
 
         // Sets the RTS line
-        public static void SetDTR(bool value)
+        public static void SetRTS(bool value)
         {
             Port.RtsEnable = value;
         }
