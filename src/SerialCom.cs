@@ -431,7 +431,7 @@ namespace BRATANIX
             var sw = Stopwatch.StartNew();
             var consecutiveLineCount = 0;
             var replyArray = new byte[4];
-            var expectedArray = new byte[] { 0x41, 0x41, 0x41, 0x41 };
+            var expectedArray = new byte[] { RESPONSE_ACK, RESPONSE_ACK, RESPONSE_ACK, RESPONSE_ACK };
             
             OpenFile('w', remoteName);
             await Task.Delay(50);
