@@ -75,7 +75,7 @@ namespace BRATANIX
             if (inReader.BaseStream.Position != inReader.BaseStream.Length)
             {
                 outWriter.Write((byte)1);
-                outWriter.Write((byte)inReader.ReadByte());
+                outWriter.Write(inReader.ReadByte());
             }
         }
 
@@ -129,7 +129,7 @@ namespace BRATANIX
                 outWriter.Write((byte)1);
                 while (inReader.BaseStream.Position != inReader.BaseStream.Length)
                 {
-                    outWriter.Write((byte)inReader.ReadByte());
+                    outWriter.Write(inReader.ReadByte());
                 }
             }
         }
